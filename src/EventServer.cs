@@ -72,11 +72,9 @@ namespace EventServer
 
 				if ( ret == 0)
 				{
-					// Decodes the whole fixed buffer, so the text keeps trailing NUL characters
-					// after the number.
-					string ANI = System.Text.Encoding.Default.GetString(agentEvent.strANI);
-					string DNIS = System.Text.Encoding.Default.GetString(agentEvent.strDNIS);
-					string sEvtMsg = System.Text.Encoding.Default.GetString(agentEvent.EventMsg);	
+					string ANI = System.Text.Encoding.Default.GetString(agentEvent.strANI).TrimEnd('\0');
+					string DNIS = System.Text.Encoding.Default.GetString(agentEvent.strDNIS).TrimEnd('\0');
+					string sEvtMsg = System.Text.Encoding.Default.GetString(agentEvent.EventMsg).TrimEnd('\0');	
 					if (wlg) log.WriteLog("ANI: " + ANI + "   DNIS: " + DNIS + "   EventQualifier: " + agentEvent.eEventQualifier.ToString());
 
 					// Runs on the listen thread, not the caller's thread; a handler that throws
@@ -169,17 +167,15 @@ namespace EventServer
 		public void StopListen()
 		{
 			stopGetEvent = true;
-			// The log is closed before the thread is joined, so the thread may still reach the
-			// closed writer.
+			//等待线程结束，最长10秒
+			if (eventThread != null)
+				eventThread.Join(10000);
 			if (wlg)
 			{
 				wlg = false;
 				log.WriteLog("EventServer Stop");
 				log.StopLog();
 			}
-			//等待线程结束，最长10秒
-			if (eventThread != null)
-				eventThread.Join(10000);
 			return  ;
 		}
 		/// <summary>
