@@ -30,6 +30,8 @@ namespace EventServer
 		private Log log ;
 		private bool wLog ;
 		private bool wlg;
+		// Guards log and wlg, which the listen thread reads while StartListen and StopListen change them
+		private object logLock = new object();
 		/// <summary>
 		/// 默认的构造函数
 		/// </summary>
@@ -75,7 +77,8 @@ namespace EventServer
 					string ANI = System.Text.Encoding.Default.GetString(agentEvent.strANI).TrimEnd('\0');
 					string DNIS = System.Text.Encoding.Default.GetString(agentEvent.strDNIS).TrimEnd('\0');
 					string sEvtMsg = System.Text.Encoding.Default.GetString(agentEvent.EventMsg).TrimEnd('\0');	
-					if (wlg) log.WriteLog("ANI: " + ANI + "   DNIS: " + DNIS + "   EventQualifier: " + agentEvent.eEventQualifier.ToString());
+					lock (logLock)
+						if (wlg) log.WriteLog("ANI: " + ANI + "   DNIS: " + DNIS + "   EventQualifier: " + agentEvent.eEventQualifier.ToString());
 
 					// Runs on the listen thread, not the caller's thread; a handler that throws
 					// ends the thread.
@@ -120,10 +123,12 @@ namespace EventServer
 			{
 				stopGetEvent = false;
 				if (wLog) 
-				{wlg = true;
-					log = new Log();
-					log.WriteLog("EventServer Start");
-				}
+					lock (logLock)
+					{
+						if (!wlg) log = new Log();
+						wlg = true;
+						log.WriteLog("EventServer Start");
+					}
 				// Reuses a thread that is still running, so a second start does not create a
 				// second poller.
 				if (eventThread==null || !eventThread.IsAlive)
@@ -145,11 +150,12 @@ namespace EventServer
 			{
 				stopGetEvent = false;
 				if (wLog) 
-				{
-					wlg = true;
-					log = new Log();
-					log.WriteLog("EventServer Start");
-				}
+					lock (logLock)
+					{
+						if (!wlg) log = new Log();
+						wlg = true;
+						log.WriteLog("EventServer Start");
+					}
 				if (eventThread==null || !eventThread.IsAlive)
 				{
 					//创建新线程
@@ -170,12 +176,13 @@ namespace EventServer
 			//等待线程结束，最长10秒
 			if (eventThread != null)
 				eventThread.Join(10000);
-			if (wlg)
-			{
-				wlg = false;
-				log.WriteLog("EventServer Stop");
-				log.StopLog();
-			}
+			lock (logLock)
+				if (wlg)
+				{
+					wlg = false;
+					log.WriteLog("EventServer Stop");
+					log.StopLog();
+				}
 			return  ;
 		}
 		/// <summary>
