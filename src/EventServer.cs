@@ -29,8 +29,8 @@ namespace EventServer
 		private string agentID;
 		private Log log ;
 		private bool wLog ;
-		private bool wlg;
-		// Guards log and wlg, which the listen thread reads while StartListen and StopListen change them
+		private bool logOpen;
+		// Guards log and logOpen, which the listen thread reads while StartListen and StopListen change them
 		private object logLock = new object();
 		/// <summary>
 		/// 默认的构造函数
@@ -78,7 +78,7 @@ namespace EventServer
 					string DNIS = System.Text.Encoding.Default.GetString(agentEvent.strDNIS).TrimEnd('\0');
 					string sEvtMsg = System.Text.Encoding.Default.GetString(agentEvent.EventMsg).TrimEnd('\0');	
 					lock (logLock)
-						if (wlg) log.WriteLog("ANI: " + ANI + "   DNIS: " + DNIS + "   EventQualifier: " + agentEvent.eEventQualifier.ToString());
+						if (logOpen) log.WriteLog("ANI: " + ANI + "   DNIS: " + DNIS + "   EventQualifier: " + agentEvent.eEventQualifier.ToString());
 
 					// Runs on the listen thread, not the caller's thread; a handler that throws
 					// ends the thread.
@@ -125,8 +125,8 @@ namespace EventServer
 				if (wLog) 
 					lock (logLock)
 					{
-						if (!wlg) log = new Log();
-						wlg = true;
+						if (!logOpen) log = new Log();
+						logOpen = true;
 						log.WriteLog("EventServer Start");
 					}
 				// Reuses a thread that is still running, so a second start does not create a
@@ -152,8 +152,8 @@ namespace EventServer
 				if (wLog) 
 					lock (logLock)
 					{
-						if (!wlg) log = new Log();
-						wlg = true;
+						if (!logOpen) log = new Log();
+						logOpen = true;
 						log.WriteLog("EventServer Start");
 					}
 				if (eventThread==null || !eventThread.IsAlive)
@@ -177,9 +177,9 @@ namespace EventServer
 			if (eventThread != null)
 				eventThread.Join(10000);
 			lock (logLock)
-				if (wlg)
+				if (logOpen)
 				{
-					wlg = false;
+					logOpen = false;
 					log.WriteLog("EventServer Stop");
 					log.StopLog();
 				}
