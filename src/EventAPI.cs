@@ -29,11 +29,11 @@ namespace EventServer
 	public struct AgentEvent{
 		public int eAgentEventType;
 		public int eEventQualifier;
-		[MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray,SizeConst=16)] 
+		[MarshalAs(UnmanagedType.ByValArray,SizeConst=16)] 
 		public byte[] strANI;
-		[MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray,SizeConst=16)] 
+		[MarshalAs(UnmanagedType.ByValArray,SizeConst=16)] 
 		public byte[] strDNIS;
-		[MarshalAs(System.Runtime.InteropServices.UnmanagedType.ByValArray,SizeConst=128)] 
+		[MarshalAs(UnmanagedType.ByValArray,SizeConst=128)] 
 		public byte[] EventMsg;
 	
 	};

@@ -74,9 +74,9 @@ namespace EventServer
 
 				if ( ret == 0)
 				{
-					string ANI = System.Text.Encoding.Default.GetString(agentEvent.strANI).TrimEnd('\0');
-					string DNIS = System.Text.Encoding.Default.GetString(agentEvent.strDNIS).TrimEnd('\0');
-					string sEvtMsg = System.Text.Encoding.Default.GetString(agentEvent.EventMsg).TrimEnd('\0');	
+					string ANI = Encoding.Default.GetString(agentEvent.strANI).TrimEnd('\0');
+					string DNIS = Encoding.Default.GetString(agentEvent.strDNIS).TrimEnd('\0');
+					string sEvtMsg = Encoding.Default.GetString(agentEvent.EventMsg).TrimEnd('\0');	
 					lock (logLock)
 						if (logOpen) log.WriteLog("ANI: " + ANI + "   DNIS: " + DNIS + "   EventQualifier: " + agentEvent.eEventQualifier.ToString());
 
